@@ -1,12 +1,12 @@
 using System;
 using System.Globalization;
-using CSI.Common;
+using ZENLELIX.Common;
 using ITRANS2.Core.Certificate;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using DigitalId.Common;
-using CSI.Common.Logging;
+using ZENLELIX.Common.Logging;
 
 namespace DigitalIdUpdater
 {
@@ -25,7 +25,7 @@ namespace DigitalIdUpdater
         {
             Certificate = cert;
 
-            CSI.Common.CertificateDetail detail = CertificateHelper.GetCertificateDetails(Certificate);
+            ZENLELIX.Common.CertificateDetail detail = CertificateHelper.GetCertificateDetails(Certificate);
 
             Name = detail.Name;
             ProviderId = detail.ProviderNumber;
@@ -164,7 +164,7 @@ namespace DigitalIdUpdater
             CertificateStore.ReloadAllCertificates();
             foreach (X509Certificate2 cert in CertificateStore.Certificates)
             {
-                CSI.Common.CertificateDetail detail = CertificateHelper.GetCertificateDetails(cert);
+                ZENLELIX.Common.CertificateDetail detail = CertificateHelper.GetCertificateDetails(cert);
                 if (cert.HasPrivateKey &&
                     certIssuedBy.Any(issuer => cert.Issuer.Substring(3).ToLower().Equals(issuer.Trim().ToLower())) &&
                     !detail.ProviderNumber.IsNullOrWhiteSpace() &&
