@@ -1,11 +1,10 @@
 #!/usr/bin/env bash
-# Builds when needed, starts the DigitalId web service stand-in and trusts its root for .NET and mono
+# Builds (incrementally), starts the DigitalId web service stand-in and trusts its root for .NET and mono
 # (update-ca-certificates, as root), then runs DigitalIdUpdater.exe under mono with DigitalIdUpdater.ini beside it.
 # "./start.sh service" starts the stand-in alone and keeps it running.
 set -eu
 cd "$(dirname "$0")"
-[ -f stubs/DigitalIdWebService/bin/Debug/net10.0/DigitalIdWebService.dll ] && [ -f 001_DigitalIdUpdater/bin/Debug/net48/DigitalIdUpdater.exe ] \
-  || dotnet build DigitalId.slnx -nologo -v q
+dotnet build DigitalId.slnx -nologo -v q
 data=$PWD/stubs/DigitalIdWebService/data
 dotnet stubs/DigitalIdWebService/bin/Debug/net10.0/DigitalIdWebService.dll --DataFolder="$data" &
 service=$!

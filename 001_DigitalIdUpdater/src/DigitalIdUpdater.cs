@@ -46,7 +46,6 @@ namespace DigitalIdUpdater
                 ShowMessage(Localization.GetString("ICAOrCCDWSIsNotInstalled"), "Warning", MessageBoxIcon.Warning);
 
             LoadCertificates();
-            Text = Localization.GetString("ReplacingCertificates");
             StatusLabel.Text = Localization.GetString("CertificatesReplaced");
             var certificatesToReplace = Certificates.Where(c => c.RenewalNeeded).ToList();
             if (!certificatesToReplace.Any())

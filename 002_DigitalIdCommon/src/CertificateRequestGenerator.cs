@@ -1,5 +1,6 @@
 using System.IO;
 using System.Security.Cryptography;
+using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Pkcs;
@@ -30,7 +31,7 @@ namespace DigitalId.CSRGenerator
         {
             rsaKeyPair = new RSACryptoServiceProvider(2048);
             var keyPair = DotNetUtilities.GetRsaKeyPair(rsaKeyPair.ExportParameters(true));
-            var request = new Pkcs10CertificationRequest("SHA256WITHRSA", new X509Name("CN=DigitalId"), keyPair.Public, null, keyPair.Private);
+            var request = new Pkcs10CertificationRequest("SHA256WITHRSA", new X509Name("CN=DigitalId"), keyPair.Public, new DerSet(), keyPair.Private);
 
             using (var writer = new StringWriter())
             {

@@ -83,8 +83,9 @@ namespace ITRANS2.Core.Certificate
             {
                 using (var key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = MonoKeyContainerName(certificate) }))
                 {
-                    key.PersistKeyInCsp = true;
+                    // Imported before it is persisted: persisting first would save a newly generated key.
                     key.ImportParameters(certificate.GetRSAPrivateKey().ExportParameters(true));
+                    key.PersistKeyInCsp = true;
                 }
             }
 
