@@ -45,6 +45,7 @@ namespace DigitalIdUpdater
             if (!PrerequisitesInstalled())
                 ShowMessage(Localization.GetString("ICAOrCCDWSIsNotInstalled"), "Warning", MessageBoxIcon.Warning);
 
+            var progress = new Progress<ProgressReport>(ShowProgress);
             LoadCertificates();
             StatusLabel.Text = Localization.GetString("CertificatesReplaced");
             var certificatesToReplace = Certificates.Where(c => c.RenewalNeeded).ToList();
@@ -54,12 +55,8 @@ namespace DigitalIdUpdater
             }
             else
             {
-                var progress = new Progress<ProgressReport>(ShowProgress);
                 var report = await Task.Run(() => ReplaceCertificates(certificatesToReplace, progress));
-                if (report.Failed == 0)
-                    ShowMessage(Localization.GetString("CertificatesReplacedSuccessfully"), "Information", MessageBoxIcon.Information);
-                else
-                    ShowMessage(string.Format(Localization.GetString("ReplacingCertificatesFailed"), LogFolder), "Error", MessageBoxIcon.Error);
+                ShowResult(report, "CertificatesReplacedSuccessfully", "ReplacingCertificatesFailed");
             }
 
             LoadCertificates();
@@ -68,12 +65,8 @@ namespace DigitalIdUpdater
             {
                 Text = Localization.GetString("RemovingCertificates");
                 StatusLabel.Text = Localization.GetString("CertificatesRemoved");
-                var progress = new Progress<ProgressReport>(ShowProgress);
                 var report = await Task.Run(() => RemoveCertificates(certificatesToRemove, progress));
-                if (report.Failed == 0)
-                    ShowMessage(Localization.GetString("CertificatesDeletedSuccessfully"), "Information", MessageBoxIcon.Information);
-                else
-                    ShowMessage(string.Format(Localization.GetString("CertificatesDeletionFailed"), LogFolder), "Error", MessageBoxIcon.Error);
+                ShowResult(report, "CertificatesDeletedSuccessfully", "CertificatesDeletionFailed");
             }
 
             LoadCertificates();
@@ -184,6 +177,17 @@ namespace DigitalIdUpdater
         private void ShowProgress(ProgressReport report)
         {
             ProgressBar.Value = report.PercentComplete;
+        }
+
+        /// <summary>
+        /// Shows the success text when nothing failed, else the failure text with the log folder
+        /// </summary>
+        private void ShowResult(ProgressReport report, string successKey, string failureKey)
+        {
+            if (report.Failed == 0)
+                ShowMessage(Localization.GetString(successKey), "Information", MessageBoxIcon.Information);
+            else
+                ShowMessage(string.Format(Localization.GetString(failureKey), LogFolder), "Error", MessageBoxIcon.Error);
         }
 
         private void ShowMessage(string text, string captionKey, MessageBoxIcon icon)

@@ -164,6 +164,8 @@ namespace DigitalIdUpdater.Tests
                 }
 
                 program.Kill();
+                program.WaitForExit();
+                Directory.Delete(folder, true);
                 Assert.Contains(expected, log);
             }
         }
