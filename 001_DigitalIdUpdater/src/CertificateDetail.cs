@@ -81,9 +81,9 @@ namespace DigitalIdUpdater
         private List<CertificateDetail> GetMostRecentUserCertificatesFromCertificateStore()
         {
             List<CertificateDetail> filteredCerts = new List<CertificateDetail>();
-            // The key concatenates provider and office numbers with no separator, so provider "12"
-            // office "345" and provider "123" office "45" both group under "12345".
-            IEnumerable<IGrouping<string, CertificateDetail>> certsGroupedByProviderOfficeId = GetUserCertificatesFromCertificateStore().GroupBy(c => c.ProviderId + c.OfficeId);
+            // The key separates provider and office numbers, so provider "12" office "345" and
+            // provider "123" office "45" group apart.
+            IEnumerable<IGrouping<string, CertificateDetail>> certsGroupedByProviderOfficeId = GetUserCertificatesFromCertificateStore().GroupBy(c => c.ProviderId + "-" + c.OfficeId);
             foreach (IGrouping<string, CertificateDetail> certGroup in certsGroupedByProviderOfficeId)
             {
                 if (!certGroup.Key.IsNullOrWhiteSpace())
@@ -93,7 +93,7 @@ namespace DigitalIdUpdater
                     CertificateDetail cert = certGroup.OrderByDescending(c => c.Certificate.NotAfter).FirstOrDefault();
                     // A group whose newest certificate has already expired contributes nothing, so
                     // none of its certificates count as the latest.
-                    if (cert.Certificate.NotAfter > DateTime.UtcNow)
+                    if (cert.Certificate.NotAfter > DateTime.Now)
                     {
                         filteredCerts.Add(cert);
                     }
@@ -115,7 +115,7 @@ namespace DigitalIdUpdater
                 bool isLatestProviderOfficeId = mostRecentCertificates.Any(c => c.Certificate.Thumbprint == certToAdd.Certificate.Thumbprint && c.Certificate.SerialNumber == certToAdd.Certificate.SerialNumber);
                 // Expiry is checked before the cutoff, so an expired certificate is always marked
                 // Expired, even if it is the latest for its key.
-                if (certToAdd.Expiry < DateTime.UtcNow)
+                if (certToAdd.Expiry < DateTime.Now)
                 {
                     certToAdd.Status = Localization.GetString("Expired");
                     certToAdd.ReadyToBeRemoved = true;

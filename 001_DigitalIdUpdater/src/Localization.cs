@@ -37,7 +37,7 @@ namespace DigitalIdUpdater
         {
             // Only an exact fr-CA UI culture selects French; fr-FR or any other culture falls back
             // to English.
-            if (Thread.CurrentThread.CurrentUICulture == CultureInfo.GetCultureInfo("fr-CA"))
+            if (Thread.CurrentThread.CurrentUICulture.Equals(CultureInfo.GetCultureInfo("fr-CA")))
             {
                 resources = new ResourceManager(typeof(FrenchLocalization));
                 language = Language.French;

@@ -342,7 +342,7 @@ namespace DigitalId.Common
             var filteredList = new List<X509Certificate2>();
 
 
-            var groupedPropertyProviders = certificates.GroupBy(c => CertificateHelper.GetCertificateDetails(c).ProviderNumber + CertificateHelper.GetCertificateDetails(c).OfficeNumber);
+            var groupedPropertyProviders = certificates.GroupBy(c => CertificateHelper.GetCertificateDetails(c).ProviderNumber + "-" + CertificateHelper.GetCertificateDetails(c).OfficeNumber);
             foreach (var groupedPropertyProvider in groupedPropertyProviders)
             {
                 if (!string.IsNullOrWhiteSpace(groupedPropertyProvider.Key))

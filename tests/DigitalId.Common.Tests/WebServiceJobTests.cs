@@ -161,6 +161,8 @@ public class WebServiceJobTests : IClassFixture<WebServiceFixture>
     {
         _store.AddCertificate(IssuedByService("CN=Soon Doctor, OU=222222, O=0002", 10), false);
         _store.AddCertificate(IssuedByService("CN=Later Doctor, OU=333333, O=0003", 200), false);
+        // Its numbers run together read as those of the soon expiring one, but it is another provider and office.
+        _store.AddCertificate(IssuedByService("CN=Near Doctor, OU=22222, O=20002", 200), false);
 
         Assert.True(NewDigitalId().HandleGetNewDigitalId(new CertificateRequestGenerator(), "tests"));
 

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using DigitalId.Common;
 using ITRANS2.Core.Certificate;
 using Org.BouncyCastle.Asn1.X509;
@@ -91,17 +93,20 @@ namespace DigitalIdUpdater.Tests
             var expired = Add("CN=Expired Doctor, OU=100001, O=0001", DateTime.UtcNow.AddDays(-10));
             var needsReplacing = Add("CN=Latest Doctor, OU=100002, O=0002", CutOff.AddYears(-1));
             var unused = Add("CN=Older Doctor, OU=100002, O=0002", CutOff.AddYears(-2));
+            // Its numbers run together read as those of the two above, but it is another provider and office.
+            var otherOffice = Add("CN=Near Doctor, OU=1000020, O=002", CutOff.AddYears(-1).AddDays(1));
             var good = Add("CN=Good Doctor, OU=100003, O=0003", CutOff.AddYears(1));
             var otherIssuer = Add("CN=Other Doctor, OU=100004, O=0004", CutOff.AddYears(-1), "Another CA");
 
             var listed = List().ToDictionary(c => c.Certificate.Thumbprint);
 
-            Assert.Equal(4, listed.Count);
+            Assert.Equal(5, listed.Count);
             Assert.DoesNotContain(otherIssuer.Thumbprint, listed.Keys);
             Assert.True(listed.Values.All(c => c.Certificate.HasPrivateKey));
             Assert.Equal(("Expired", false, true), Status(listed[expired.Thumbprint]));
             Assert.Equal(("Needs replacing", true, false), Status(listed[needsReplacing.Thumbprint]));
             Assert.Equal(("Unused", false, true), Status(listed[unused.Thumbprint]));
+            Assert.Equal(("Needs replacing", true, false), Status(listed[otherOffice.Thumbprint]));
             Assert.Equal(("Good", false, false), Status(listed[good.Thumbprint]));
             Assert.Equal("Dr. Latest Doctor 100002-0002", listed[needsReplacing.Thumbprint].CertName);
         }
@@ -140,6 +145,25 @@ namespace DigitalIdUpdater.Tests
             // Under mono ServiceController.GetServices throws NotImplementedException.
             Assert.False(new DigitalIdUpdater().PrerequisitesInstalled());
             Assert.Contains("An exception occurred while checking for iCA and CCDWS", File.ReadAllText(Directory.GetFiles(Folder, "tests_*.log").Single()));
+        }
+
+        [Fact]
+        public void FrenchCanadianSystemCultureShowsFrenchTexts()
+        {
+            // A domain of its own, so that Localization reads the culture afresh, as at the program's start.
+            var domain = AppDomain.CreateDomain("fr-CA", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.DoCallBack(ReadExpiredInFrenchCanadianCulture);
+            Assert.Equal("Expiré", domain.GetData("Expired"));
+            AppDomain.Unload(domain);
+        }
+
+        private static void ReadExpiredInFrenchCanadianCulture()
+        {
+            var before = Thread.CurrentThread.CurrentUICulture;
+            // The culture as the system hands it over: its own instance, not the cached one.
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo("fr-CA");
+            AppDomain.CurrentDomain.SetData("Expired", Localization.GetString("Expired"));
+            Thread.CurrentThread.CurrentUICulture = before;
         }
 
         [Theory]
