@@ -9,8 +9,10 @@ using System.Threading;
 using DigitalId.Common;
 using ITRANS2.Core.Certificate;
 using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
@@ -61,8 +63,12 @@ namespace DigitalIdUpdater.Tests
         private X509Certificate2 Add(string subject, DateTime notAfter, string issuer = null)
         {
             var generator = new RsaKeyPairGenerator();
-            generator.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new SecureRandom(), 2048));
-            var keys = generator.GenerateKeyPair();
+            generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+            // Mono's store hands a stored key to BoringSSL with its numbers padded to full length, and BoringSSL refuses
+            // a number that then starts with a zero byte: such a key would come back without its private part.
+            AsymmetricCipherKeyPair keys;
+            do keys = generator.GenerateKeyPair();
+            while (!(keys.Private is RsaPrivateCrtKeyParameters key && key.Exponent.BitLength > 2040 && new[] { key.DP, key.DQ, key.QInv }.All(n => n.BitLength > 1016)));
             var certificateGenerator = new X509V3CertificateGenerator();
             certificateGenerator.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
             certificateGenerator.SetIssuerDN(new X509Name("CN=" + (issuer ?? Issuer)));
@@ -152,18 +158,16 @@ namespace DigitalIdUpdater.Tests
         {
             // A domain of its own, so that Localization reads the culture afresh, as at the program's start.
             var domain = AppDomain.CreateDomain("fr-CA", null, AppDomain.CurrentDomain.SetupInformation);
-            domain.DoCallBack(ReadExpiredInFrenchCanadianCulture);
+            domain.DoCallBack(() =>
+            {
+                var before = Thread.CurrentThread.CurrentUICulture;
+                // The culture as the system hands it over: its own instance, not the cached one.
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("fr-CA");
+                AppDomain.CurrentDomain.SetData("Expired", Localization.GetString("Expired"));
+                Thread.CurrentThread.CurrentUICulture = before;
+            });
             Assert.Equal("Expiré", domain.GetData("Expired"));
             AppDomain.Unload(domain);
-        }
-
-        private static void ReadExpiredInFrenchCanadianCulture()
-        {
-            var before = Thread.CurrentThread.CurrentUICulture;
-            // The culture as the system hands it over: its own instance, not the cached one.
-            Thread.CurrentThread.CurrentUICulture = new CultureInfo("fr-CA");
-            AppDomain.CurrentDomain.SetData("Expired", Localization.GetString("Expired"));
-            Thread.CurrentThread.CurrentUICulture = before;
         }
 
         [Theory]
