@@ -14,5 +14,5 @@ cp "$data/root.pem" /usr/local/share/ca-certificates/DigitalIdWebService.crt
 update-ca-certificates >/dev/null
 echo "DigitalId web service stand-in listening on https://localhost:5443"
 if [ "${1:-}" = service ]; then wait $service; exit; fi
-cd 001_DigitalIdUpdater/bin/Debug/net48
+cd DigitalIdUpdater/bin/Debug/net48
 if [ -n "${DISPLAY:-}" ]; then mono DigitalIdUpdater.exe; else xvfb-run -a mono DigitalIdUpdater.exe; fi
