@@ -10,6 +10,7 @@ using System.Net;
 using System.Text;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 
 namespace DigitalId.Common
 {
@@ -29,7 +30,6 @@ namespace DigitalId.Common
             BaseCertificateStore certificateStore)
         {
             this._installationId = installationId;            
-            this._logger = logger;
             this._digitalIdWebServiceUrl = digitalIdWebServiceUrl;
             this._providerCertIssuedBy = providerCertIssuedBy;
             this._logger = logger;
@@ -48,15 +48,15 @@ namespace DigitalId.Common
 
                 if (string.IsNullOrWhiteSpace(_providerCertIssuedBy))
                 {
-                    _logger.Error("ProviderCertIssuesdBy value is not provided in icd.ini for config file, certificate removal will not be performed");
+                    _logger.Error("ProviderCertIssuedBy value is not provided in icd.ini for config file, certificate removal will not be performed");
                     return false;
                 }
 
                 // Issuers are listed in one comma-separated value. Empty entries are dropped, and
                 // each entry is trimmed when it is compared.
-                string[] issuerInis = _providerCertIssuedBy.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] issuers = _providerCertIssuedBy.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-                var expiredCertificates = new List<System.Security.Cryptography.X509Certificates.X509Certificate2>();
+                var expiredCertificates = new List<X509Certificate2>();
 
                 // The store is reloaded first, so certificates added or removed since the last
                 // call are taken into account.
@@ -71,7 +71,7 @@ namespace DigitalId.Common
                     // matches one configured issuer, case-insensitively and with spaces trimmed.
                     // It must also carry both a provider and an office number, so certificates of
                     // other kinds in the store are never removed.
-                    if (certificate.NotAfter < DateTime.Now.AddDays(-1) && certificate.HasPrivateKey && issuerInis.Any(issuer => certificate.Issuer.Substring(3).ToLower().Equals(issuer.Trim().ToLower())) &&
+                    if (certificate.NotAfter < DateTime.Now.AddDays(-1) && certificate.HasPrivateKey && issuers.Any(issuer => certificate.Issuer.Substring(3).ToLower().Equals(issuer.Trim().ToLower())) &&
                         !string.IsNullOrWhiteSpace(certDetails.ProviderNumber) && !string.IsNullOrWhiteSpace(certDetails.OfficeNumber))
                     {
                         expiredCertificates.Add(certificate);
@@ -131,13 +131,13 @@ namespace DigitalId.Common
 
                 if (string.IsNullOrWhiteSpace(_providerCertIssuedBy))
                 {
-                    _logger.Info("ProviderCertIssuesdBy value is not provided in icd.ini for config file, no Checkin will be performed");
+                    _logger.Info("ProviderCertIssuedBy value is not provided in icd.ini for config file, no Checkin will be performed");
                     return false;
                 }
 
-                string[] issuerInis = _providerCertIssuedBy.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] issuers = _providerCertIssuedBy.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-                var validCertificates = new List<System.Security.Cryptography.X509Certificates.X509Certificate2>();
+                var validCertificates = new List<X509Certificate2>();
 
                 _certificateStore.ReloadAllCertificates();
 
@@ -148,7 +148,7 @@ namespace DigitalId.Common
                     // Only certificates valid right now are reported: NotBefore and NotAfter bound
                     // the current local time inclusively, and the same issuer, private key and
                     // provider/office rules apply as for removal.
-                    if (certificate.NotBefore <= DateTime.Now && certificate.NotAfter >= DateTime.Now && certificate.HasPrivateKey && issuerInis.Any(issuer => certificate.Issuer.Substring(3).ToLower().Equals(issuer.Trim().ToLower())) &&
+                    if (certificate.NotBefore <= DateTime.Now && certificate.NotAfter >= DateTime.Now && certificate.HasPrivateKey && issuers.Any(issuer => certificate.Issuer.Substring(3).ToLower().Equals(issuer.Trim().ToLower())) &&
                         !string.IsNullOrWhiteSpace(certDetails.ProviderNumber) && !string.IsNullOrWhiteSpace(certDetails.OfficeNumber))
                     {
                         validCertificates.Add(certificate);
@@ -166,7 +166,7 @@ namespace DigitalId.Common
                 var checkInRequest = new CheckInRequest
                 {
                     InstallationId = _installationId,
-                    OperatingSystem = RuntimeInformation.OSDescription.ToString(),
+                    OperatingSystem = RuntimeInformation.OSDescription,
                     Version = Assembly.GetCallingAssembly().GetName().Version.ToString()
                 };
 
@@ -208,9 +208,7 @@ namespace DigitalId.Common
                     // The first valid certificate serves as the TLS client certificate for the
                     // whole request, so the service sees one identity even when several
                     // certificates are reported in the body.
-                    var cli = validCertificates.First();
-
-                    request.ClientCertificates.Add(cli);
+                    request.ClientCertificates.Add(validCertificates.First());
 
                     using (var writer = new StreamWriter(request.GetRequestStream()))
                     {
@@ -301,7 +299,7 @@ namespace DigitalId.Common
             this._ccdwsCertSubject = ccdwsCertSubject;
             this._certificatePreRenewalDays = certificatePreRenewalDays;
         }
-        public System.Security.Cryptography.X509Certificates.X509Certificate2 HandleGetCertificate(string certificateType)
+        public X509Certificate2 HandleGetCertificate(string certificateType)
         {
             try
             {
@@ -404,7 +402,7 @@ namespace DigitalId.Common
         /// <summary>
         /// This method has no try/catch, so an unknown type throws to the caller.
         /// </summary>
-        public System.Security.Cryptography.X509Certificates.X509Certificate2 GetLatestCertificateFromStore(string certificateType)
+        public X509Certificate2 GetLatestCertificateFromStore(string certificateType)
         {
             switch (certificateType.ToUpper())
             {
@@ -424,7 +422,7 @@ namespace DigitalId.Common
                     }
             }
         }
-        private System.Security.Cryptography.X509Certificates.X509Certificate2 InstallNewCertificate(string certificateType)
+        private X509Certificate2 InstallNewCertificate(string certificateType)
         {
             try
             {
@@ -464,11 +462,9 @@ namespace DigitalId.Common
                     {
                         _logger.Info("Received an HttpStatusCode.OK response from DigitalId web service.");
 
-                        var encoding = Encoding.UTF8;
-
                         string result;
 
-                        using (var reader = new StreamReader(response.GetResponseStream(), encoding))
+                        using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                         {
                             result = reader.ReadToEnd();
                         }
@@ -480,10 +476,10 @@ namespace DigitalId.Common
                         // so it is still there after the certificate object is gone. Other stores
                         // load it only as exportable.
                         var flags = this._certificateStore is WindowsCertificateStore ? 
-                            (System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.UserKeySet | System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable | System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.PersistKeySet) : 
-                            System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable;
+                            (X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet) : 
+                            X509KeyStorageFlags.Exportable;
 
-                        var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificateBytes, certificateResponse.Password, flags);
+                        var cert = new X509Certificate2(certificateBytes, certificateResponse.Password, flags);
 
 
                         // The new certificate overwrites any existing entry. Later lookups through
