@@ -79,13 +79,12 @@ namespace DigitalId.Common
                 var certificatesNeedingRenewal = FilterCertificatesNeedingRenewal(userCertificates);
                 _logger.Info($"Only a total of {certificatesNeedingRenewal.Count} client certificates needs to be renewed at the moment.");
 
-                var r = true;
+                var allRenewed = true;
                 foreach (var certificate in certificatesNeedingRenewal)
                 {
-                    var result = RenewProviderCertificate(certificateRequestGenerator, certificate, sourceApplication);
-                    r &= result;
+                    allRenewed &= RenewProviderCertificate(certificateRequestGenerator, certificate, sourceApplication);
                 }
-                return r;
+                return allRenewed;
             }
             catch (Exception ex)
             {
@@ -204,17 +203,15 @@ namespace DigitalId.Common
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
                         _logger.Info("Received an HttpStatusCode.OK response from DigitalId web service.");
-                        var encoding = ASCIIEncoding.UTF8;
                         string json;
-                        byte[] rawCert;
-                        using (var reader = new StreamReader(response.GetResponseStream(), encoding))
+                        using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                         {
                             json = reader.ReadToEnd();
                         }
 
                         var getNewDigitalIdResponse = JsonConvert.DeserializeObject<GetNewDigitalIdResponse>(json);
 
-                        rawCert = Convert.FromBase64String(getNewDigitalIdResponse.CertificateResponse);
+                        var rawCert = Convert.FromBase64String(getNewDigitalIdResponse.CertificateResponse);
 
                         var importCerts = new X509Certificate2Collection();
                         importCerts.Import(rawCert);
@@ -306,7 +303,7 @@ namespace DigitalId.Common
             }
             catch (Exception ex)
             {
-                _logger.Error($"An Exception occured in HandleWebServiceCall method therefore No new client certificates are added to the Certificate store. Message: {ex.Message}", ex);
+                _logger.Error($"An Exception occured in RenewCertificate method therefore No new client certificates are added to the Certificate store. Message: {ex.Message}", ex);
                 return false;
             }
         }
@@ -342,16 +339,16 @@ namespace DigitalId.Common
             var filteredList = new List<X509Certificate2>();
 
 
-            var groupedPropertyProviders = certificates.GroupBy(c => CertificateHelper.GetCertificateDetails(c).ProviderNumber + "-" + CertificateHelper.GetCertificateDetails(c).OfficeNumber);
-            foreach (var groupedPropertyProvider in groupedPropertyProviders)
+            var certificatesGroupedByProviderOfficeId = certificates.GroupBy(c => CertificateHelper.GetCertificateDetails(c).ProviderNumber + "-" + CertificateHelper.GetCertificateDetails(c).OfficeNumber);
+            foreach (var certificateGroup in certificatesGroupedByProviderOfficeId)
             {
-                if (!string.IsNullOrWhiteSpace(groupedPropertyProvider.Key))
+                if (!string.IsNullOrWhiteSpace(certificateGroup.Key))
                 {
                     var certificateExpiryCutOffDate = new DateTime(2024, 10, 10);
-                    var hasValidCertificate = groupedPropertyProvider.Any(pc => pc.NotAfter > certificateExpiryCutOffDate && pc.NotAfter > DateTime.UtcNow.AddDays(_certificatePreRenewalDays));
+                    var hasValidCertificate = certificateGroup.Any(pc => pc.NotAfter > certificateExpiryCutOffDate && pc.NotAfter > DateTime.UtcNow.AddDays(_certificatePreRenewalDays));
                     if (!hasValidCertificate)
                     {
-                        var certificate = groupedPropertyProvider.OrderByDescending(c => c.NotAfter).FirstOrDefault();
+                        var certificate = certificateGroup.OrderByDescending(c => c.NotAfter).FirstOrDefault();
                         if ((certificate.NotAfter < certificateExpiryCutOffDate) || (certificate.NotAfter < DateTime.UtcNow.AddDays(_certificatePreRenewalDays)))
                         {
                             filteredList.Add(certificate);
