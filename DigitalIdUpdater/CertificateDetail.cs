@@ -156,7 +156,7 @@ namespace DigitalIdUpdater
         {
             // The configured issuers form a comma-separated list; empty entries are dropped, and
             // each entry is trimmed when compared.
-            string[] certIssuedBy = ProviderCertIssuedBy.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] issuers = ProviderCertIssuedBy.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
             List<CertificateDetail> certificatesAvailable = new List<CertificateDetail>();
             // Reloads first so the listing reflects certificates added or deleted since the store
@@ -166,7 +166,7 @@ namespace DigitalIdUpdater
             {
                 ZENLELIX.Common.CertificateDetail detail = CertificateHelper.GetCertificateDetails(cert);
                 if (cert.HasPrivateKey &&
-                    certIssuedBy.Any(issuer => cert.Issuer.Substring(3).ToLower().Equals(issuer.Trim().ToLower())) &&
+                    issuers.Any(issuer => cert.Issuer.Substring(3).ToLower().Equals(issuer.Trim().ToLower())) &&
                     !detail.ProviderNumber.IsNullOrWhiteSpace() &&
                     !detail.OfficeNumber.IsNullOrWhiteSpace())
                 {
